@@ -330,7 +330,7 @@ internal static class HolsterPatches
         if (weapon != null && CrossbowComfortPlugin.IsCrossbow(weapon))
         {
             if (CrossbowComfortPlugin.DebugLogging.Value)
-                CrossbowComfortPlugin.Log.LogInfo("CrossbowComfort: ResetLockedWeapon - БЛОКИРУЕМ сброс заряда для арбалета");
+                CrossbowComfortPlugin.Log.LogInfo("CrossbowComfort: ResetLoadedWeapon - БЛОКИРУЕМ сброс заряда для арбалета");
             return false;
         }
 
