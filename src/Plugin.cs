@@ -217,8 +217,13 @@ internal static class ReloadPatches
     internal static void QueueReloadActionPrefix(Player __instance)
     {
         // Exact float comparison: only a multiplier of exactly 1 returns early, before any caching
-        // or scaling.
-        if (CrossbowComfortPlugin.ReloadTimeMultiplier.Value.Equals(1f)) return;
+        // or scaling, after giving every reload time scaled before its original back.
+        if (CrossbowComfortPlugin.ReloadTimeMultiplier.Value.Equals(1f))
+        {
+            foreach (KeyValuePair<Attack, float> original in _originalReloadTimes)
+                original.Key.m_reloadTime = original.Value;
+            return;
+        }
 
         ItemDrop.ItemData? weapon = ((Humanoid)__instance).GetCurrentWeapon();
         if (weapon == null || !CrossbowComfortPlugin.IsCrossbow(weapon)) return;
