@@ -225,7 +225,7 @@ internal static class ReloadPatches
             return;
         }
 
-        ItemDrop.ItemData? weapon = ((Humanoid)__instance).GetCurrentWeapon();
+        ItemDrop.ItemData? weapon = __instance.GetCurrentWeapon();
         if (weapon == null || !CrossbowComfortPlugin.IsCrossbow(weapon)) return;
 
         Attack? attack = weapon.m_shared.m_attack;
@@ -254,7 +254,7 @@ internal static class ReloadPatches
     /// </summary>
     internal static void UpdateAttackBowDrawPrefix(Player __instance, ref float __state)
     {
-        ItemDrop.ItemData? weapon = ((Humanoid)__instance).GetCurrentWeapon();
+        ItemDrop.ItemData? weapon = __instance.GetCurrentWeapon();
         if (weapon != null && CrossbowComfortPlugin.IsCrossbow(weapon))
         {
             Attack? attack = weapon.m_shared.m_attack;
@@ -329,7 +329,7 @@ internal static class HolsterPatches
         // Players without a pending unequip mark always get the normal reset.
         if (!_unequippingCrossbow.Contains(__instance)) return true;
 
-        ItemDrop.ItemData? weapon = ((Humanoid)__instance).GetCurrentWeapon();
+        ItemDrop.ItemData? weapon = __instance.GetCurrentWeapon();
         // The reset is blocked only while the current weapon is still a crossbow; once it is not,
         // the mark is dropped and this reset and later ones run normally.
         if (weapon != null && CrossbowComfortPlugin.IsCrossbow(weapon))
