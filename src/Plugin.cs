@@ -178,10 +178,10 @@ public class CrossbowComfortPlugin : BaseUnityPlugin
 
         // This prefix returns bool, so returning false makes Harmony skip the original
         // ResetLoadedWeapon.
-        MethodInfo? blockReset = AccessTools.Method(playerType, "ResetLoadedWeapon");
-        if (blockReset != null)
+        MethodInfo? resetLoadedWeapon = AccessTools.Method(playerType, "ResetLoadedWeapon");
+        if (resetLoadedWeapon != null)
             _harmony!.Patch(
-                blockReset,
+                resetLoadedWeapon,
                 prefix: new HarmonyMethod(typeof(HolsterPatches), nameof(HolsterPatches.ResetLoadedWeaponPrefix)));
         else
             Log.LogWarning("ResetLoadedWeapon не найден");
